@@ -1,0 +1,258 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Finkit.ManicTime.Shared;
+using JumpList;
+using JumpList.Automatic;
+
+namespace Plugins.CustomTitle
+{
+    public class JumpListRecentFileRetriever
+    {
+        private readonly TimeSpan daysConsideredRecent;
+        private readonly TimeSpan refreshCacheIfBefore;
+        private readonly string[] appIdFilter;
+
+        private bool hasRegisteredEncodingProvider;
+        private readonly Dictionary<string, AutomaticDestinationWithTimestamp> destCache;
+
+        private readonly LruCache<int, string> eventCache;
+
+        private readonly object lockObject;
+
+        /// <summary>
+        /// Creates a new recent file retriever.
+        /// </summary>
+        public JumpListRecentFileRetriever()
+        {
+            daysConsideredRecent = TimeSpan.FromDays(EmbeddedResources.GetDoubleAt(0));
+            refreshCacheIfBefore = TimeSpan.FromHours(EmbeddedResources.GetDoubleAt(0));
+            appIdFilter = new[] { EmbeddedStrings.GetEmbeddedString(26687), EmbeddedStrings.GetEmbeddedString(26668) };
+            destCache = new Dictionary<string, AutomaticDestinationWithTimestamp>();
+            eventCache = new LruCache<int, string>(EmbeddedResources.GetIntAt(11), TimeSpan.FromHours(EmbeddedResources.GetDoubleAt(1)));
+
+            lockObject = new object();
+        }
+
+        /// <summary>
+        /// Indicates whether the retriever will attempt to retrieve recent files.
+        /// </summary>
+        public bool IsEnabled { get; private set; }
+
+        /// <summary>
+        /// Enables or disables the retriever.
+        /// </summary>
+        /// <param name="enabled">If set to false, the recent file retriever will not retrieve recent files.</param>
+        public void SetIsEnabled(bool enabled)
+        {
+            IsEnabled = enabled;
+
+            // Registering the code-pages provider gives access to legacy encodings that .NET 6
+            // does not supply by default.
+            if (enabled)
+                RegisterEncodingProvider();
+        }
+
+        /// <summary>
+        /// Refreshes the cached auto destinations and finds the most recent entry matching the search text.
+        /// </summary>
+        /// <param name="appId">Text the entry path is matched against.</param>
+        /// <returns>The app ID, path and open time of the recent file, or nulls if none is found.</returns>
+        private (string appId, string path, DateTimeOffset? openTime) FindRecentFile(string appId)
+        {
+            // Refreshes the whole cache from disk before searching, so results reflect files
+            // written since the last call.
+            ClearCache();
+
+            return FindRecentFile(appId, destCache.Values.ToArray());
+        }
+
+        private (string appId, string path, DateTimeOffset? openTime) FindRecentFile(
+            AutomaticDestinationWithTimestamp beforeThis, string appId)
+        {
+            // Only the source file of the given jump list is checked and reloaded here; the full
+            // folder scan happens only if it yields no match.
+            ClearCache(beforeThis);
+
+            var recent = FindRecentFile(appId, new[] { beforeThis });
+            // Falls back to refreshing and searching every cached jump list when the single one
+            // has no matching entry.
+            if (recent.path == null)
+                return FindRecentFile(appId);
+
+            return recent;
+        }
+
+        private AutomaticDestinationWithTimestamp Tmp(int eventHash)
+        {
+            // Returns the cached jump list for the app ID remembered under this event hash, or
+            // null when either lookup misses.
+            if (eventCache.GetValueOrDefault(eventHash) is { } appId)
+            {
+                return destCache.GetValueOrDefault(appId);
+            }
+
+            return null;
+        }
+
+        private (string appId, string path, DateTimeOffset? openTime) FindRecentFile(string appId,
+            params AutomaticDestinationWithTimestamp[] dests)
+        {
+            // Flattens every entry of each given jump list with its owning app ID, keeps those
+            // whose path contains the search text ignoring case, and picks the newest by
+            // last-modified time that also passes IsIgnoredPath on the file name.
+            var recent = dests
+                .SelectMany(d => d.AutomaticDestination.DestListEntries
+                    .Select(dl => new { DestList = dl, d.AutomaticDestination.AppId.AppId }))
+                .Where(d => d.DestList.Path.Contains(appId, StringComparison.OrdinalIgnoreCase))
+                .Select(d =>
+                {
+                    // Path.GetFileName throws on paths with invalid characters; such entries are
+                    // dropped rather than failing the whole search.
+                    try
+                    {
+                        return new
+                        {
+                            Path = d.DestList.Path,
+                            Title = Path.GetFileName(d.DestList.Path),
+                            OpenedTime = d.DestList.LastModified,
+                            DestListAppId = d.AppId
+                        };
+                    }
+                    catch (Exception)
+                    {
+                        return null;
+                    }
+                })
+                .Where(d => d is not null)
+                .OrderByDescending(d => d.OpenedTime)
+                .ToArray()
+                .FirstOrDefault(d => IsIgnoredPath(d.Title, appId));
+
+            return (recent?.DestListAppId, recent?.Path, recent?.OpenedTime);
+        }
+
+        private void ClearCache(AutomaticDestinationWithTimestamp? onlyBefore = null)
+        {
+            var filesWithIdAndTimestamps = FindRecentDestinations(onlyBefore != null ? onlyBefore.AutomaticDestination.SourceFile : null);
+
+            foreach (var filesWithIdAndTimestamp in filesWithIdAndTimestamps)
+            {
+                var cachedDest = destCache.GetValueOrDefault(filesWithIdAndTimestamp.AppId);
+                // A cached jump list is reloaded only when its file was written after the cached
+                // timestamp, so unchanged files are not parsed again.
+                if (cachedDest is null || filesWithIdAndTimestamp.LastWriteTime > cachedDest.Timestamp)
+                {
+                    var dest = JumpList.JumpList.LoadAutoJumplist(filesWithIdAndTimestamp.FilePath);
+                    destCache[filesWithIdAndTimestamp.AppId] = new AutomaticDestinationWithTimestamp(dest, filesWithIdAndTimestamp.LastWriteTime);
+                }
+            }
+
+            // Entries whose stored write time is older than today minus the recent window are
+            // pruned, so the cache only holds jump lists that could still pass IsRecent.
+            var oldCacheKeys = destCache.Values.Where(IfBefore).Select(ad => ad.AutomaticDestination.AppId.AppId).ToArray();
+
+            foreach (var fileListWithTimestamp in oldCacheKeys)
+            {
+                destCache.Remove(fileListWithTimestamp);
+            }
+        }
+
+        private RecentFileEntry[] FindRecentDestinations(string? sourceFile)
+        {
+            // With a source file, that single file is returned even if it is older than the recent
+            // window or its app ID is filtered.
+            if (sourceFile != null)
+            {
+                var fileInfo = new FileInfo(sourceFile);
+                var entry = RecentFileEntry.Create(sourceFile, fileInfo.LastWriteTime);
+
+                return new[] { entry };
+            }
+
+            var autoJumpListPath = Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                EmbeddedStrings.GetEmbeddedString(26918));
+
+            var dirInfo = new DirectoryInfo(autoJumpListPath);
+            var files = dirInfo.GetFiles(EmbeddedStrings.GetEmbeddedString(26707));
+
+            // Folder files are kept only when written within the recent window and not on the app
+            // ID filter list.
+            return files
+                .Select(f => RecentFileEntry.Create(f.FullName, f.LastWriteTime))
+                .Where(IsRecent)
+                .ToArray();
+        }
+
+        internal static bool IsIgnoredPath(string? s, string baseValue)
+        {
+            if (string.IsNullOrEmpty(s)) return false;
+            if (!s.StartsWith(baseValue, StringComparison.OrdinalIgnoreCase)) return false;
+
+            var trim = s.Substring(baseValue.Length);
+
+            // Accepts a name directly under the base value with at most one backslash after it, or
+            // the base value itself when the remainder is empty; a null or empty name never
+            // matches.
+            if (trim.StartsWith(EmbeddedStrings.GetEmbeddedString(26855)) && trim.LastIndexOf('\\') == trim.IndexOf('\\')) return true;
+            if (trim == string.Empty) return true;
+
+            return false;
+        }
+
+        internal class RecentFileEntry
+        {
+            public RecentFileEntry(string filePath, string appId, DateTime lastWriteTime)
+            {
+                FilePath = filePath;
+                AppId = appId;
+                LastWriteTime = lastWriteTime;
+            }
+
+            public string FilePath { get; }
+
+            public string AppId { get; }
+
+            public DateTime LastWriteTime { get; }
+
+            public static RecentFileEntry Create(string fullPath, DateTime lastWriteTime)
+            {
+                // The app ID is the jump list file name without extension, which is also the key
+                // into the cache.
+                var appId = Path.GetFileNameWithoutExtension(fullPath);
+
+                return new RecentFileEntry(fullPath, appId, lastWriteTime);
+            }
+        }
+
+        private bool IfBefore(AutomaticDestinationWithTimestamp destinationWithTimestamp)
+        {
+            // Measured from midnight today, so an entry written early today with a one-day window
+            // stays until the day after tomorrow.
+            return destinationWithTimestamp.Timestamp < DateTime.Today.Subtract(daysConsideredRecent);
+        }
+
+        private bool IsRecent(RecentFileEntry entry)
+        {
+            return entry.LastWriteTime > DateTime.Today.Subtract(daysConsideredRecent) &&
+                   !appIdFilter.Contains(entry.AppId);
+        }
+
+        private void RegisterEncodingProvider()
+        {
+            lock (lockObject)
+            {
+                // The lock and flag make registration happen at most once even when SetIsEnabled
+                // is called repeatedly or concurrently.
+                if (hasRegisteredEncodingProvider)
+                    return;
+
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+                hasRegisteredEncodingProvider = true;
+            }
+        }
+    }
+}
