@@ -34,6 +34,8 @@ namespace Plugins.MsProject
         /// Returns null when the active window has no full path, so unsaved projects are not
         /// reported; on failure the exception propagates after the release below.
         /// </summary>
+        protected override DocumentInfo GetDocumentInfo(ApplicationInfo application) => GetInfo();
+
         private DocumentInfo GetInfo()
         {
             DocumentInfo result = null;
