@@ -4,7 +4,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Ioc;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.ObjectBuilding;
 
@@ -32,7 +36,16 @@ namespace Finkit.ManicTime.Shared.Plugins
             RegisterInstance<IServiceRegistry>(this);
             RegisterInstance<IServiceLocator>(this);
             RegisterInstance<IObjectBuilder>(this);
+            RegisterInstance(Timelines);
+            RegisterInstance<ITimelineTypeRegistry>(Timelines);
+            RegisterInstance<ISourceTypeRegistry>(Timelines);
+            RegisterInstance<ITimelineFactory>(Timelines);
+            RegisterInstance<ITimelineEntityFactory>(Timelines);
+            RegisterInstance<ITranslator>(new Translator());
+            RegisterInstance(new PluginContext("stand-in", AppContext.BaseDirectory));
         }
+
+        public TimelineHost Timelines { get; } = new();
 
         public void RegisterInstance<T>(T instance) => Add(typeof(T), () => instance);
 
