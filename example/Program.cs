@@ -43,7 +43,7 @@ switch (args.FirstOrDefault())
             }
             catch (Exception e)
             {
-                Console.WriteLine($"{retriever.GetType().Name} failed: {(e is TypeInitializationException { InnerException: { } inner } ? inner : e).Message.Split('\n')[0]}");
+                Console.WriteLine($"{retriever.GetType().Name} failed: {Short(e)}");
             }
         }
         Console.WriteLine("no document found");
@@ -58,7 +58,7 @@ switch (args.FirstOrDefault())
             (results, error) => loaded.TrySetResult((results.GetValueOrDefault(timeline), error)));
         var (result, loadError) = loaded.Task.Result;
         if (loadError != null)
-            Console.WriteLine($"error: {loadError.GetBaseException()}");
+            Console.WriteLine($"error: {Short(loadError)}");
         Print(result?.Activities ?? Array.Empty<Activity>());
         return loadError == null ? 0 : 1;
     }
@@ -73,7 +73,7 @@ switch (args.FirstOrDefault())
         }
         catch (Exception e)
         {
-            Console.WriteLine($"error: {e.GetBaseException().Message}");
+            Console.WriteLine($"error: {Short(e)}");
             return 1;
         }
     }
@@ -103,3 +103,5 @@ void Print(IEnumerable<Activity> activities)
     foreach (var a in activities)
         Console.WriteLine($"{a.StartTime:yyyy-MM-dd HH:mm} - {a.EndTime:yyyy-MM-dd HH:mm}  {a.DisplayName}  [{a.Group?.DisplayName}]");
 }
+
+static string Short(Exception e) => e.GetBaseException().Message.Split('\n')[0];

@@ -8,7 +8,6 @@ using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
-using Finkit.ManicTime.Shared.Time;
 using Finkit.ManicTime.Shared.DayStartShifting;
 
 namespace ClientPlugins.Timelines.OutlookCalendar;

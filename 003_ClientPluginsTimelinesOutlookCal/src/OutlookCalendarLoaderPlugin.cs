@@ -1,5 +1,4 @@
 using Finkit.ManicTime.Client;
-using Finkit.ManicTime.Client.Main.Themes;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
@@ -9,7 +8,6 @@ using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Finkit.ManicTime.Shared.Ioc;
 using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Shared.ObjectBuilding;
-using Finkit.ManicTime.Client.Main.Views.Settings;
 using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 
 namespace ClientPlugins.Timelines.OutlookCalendar;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Plugins.SourceConfiguration;
 using Finkit.ManicTime.Plugins;
 using System;
 namespace ClientPlugins.Timelines.OutlookCalendar;

@@ -84,7 +84,11 @@ namespace Finkit.ManicTime.Shared.Plugins
         public List<Type> LoadPlugins(Assembly assembly)
         {
             var loaded = new List<Type>();
-            foreach (var type in assembly.GetTypes().Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
+            Type[] types;
+            // The view types derive from WPF, which is not on every machine.
+            try { types = assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+            foreach (var type in types.Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
             {
                 try
                 {

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Threading;
 
 namespace Finkit.ManicTime.Common
@@ -78,5 +79,15 @@ namespace Finkit.ManicTime.Shared.Helpers
             foreach (var item in items)
                 action(item);
         }
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Helpers
+{
+    public static class RandomColorGenerator
+    {
+        /// <summary>A colour picked from the key, the same one every time for the same key.</summary>
+        public static int GetRandomColor(string key) =>
+            new Random(key.Aggregate(17, (hash, c) => unchecked(hash * 31 + c))).Next(0x1000000);
     }
 }

@@ -211,7 +211,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
         /// Keeps the colour already saved for a calendar when editing. Newly added calendars get
         /// the fixed default colour.
         /// </summary>
-        private Color GetCalendarColor(string calendarId)
+        private int GetCalendarColor(string calendarId)
         {
             if (this.State.EditedTimeline != null)
             {
