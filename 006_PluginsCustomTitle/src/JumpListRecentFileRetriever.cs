@@ -27,11 +27,11 @@ namespace Plugins.CustomTitle
         /// </summary>
         public JumpListRecentFileRetriever()
         {
-            daysConsideredRecent = TimeSpan.FromDays(EmbeddedResources.GetDoubleAt(0));
-            refreshCacheIfBefore = TimeSpan.FromHours(EmbeddedResources.GetDoubleAt(0));
-            appIdFilter = new[] { EmbeddedStrings.GetEmbeddedString(26687), EmbeddedStrings.GetEmbeddedString(26668) };
+            daysConsideredRecent = TimeSpan.FromDays(ConstantPool.GetDouble(0));
+            refreshCacheIfBefore = TimeSpan.FromHours(ConstantPool.GetDouble(0));
+            appIdFilter = new[] { Strings.Lookup(26687), Strings.Lookup(26668) };
             destCache = new Dictionary<string, AutomaticDestinationWithTimestamp>();
-            eventCache = new LruCache<int, string>(EmbeddedResources.GetIntAt(11), TimeSpan.FromHours(EmbeddedResources.GetDoubleAt(1)));
+            eventCache = new LruCache<int, string>(ConstantPool.GetInt(11), TimeSpan.FromHours(ConstantPool.GetDouble(1)));
 
             lockObject = new object();
         }
@@ -83,6 +83,26 @@ namespace Plugins.CustomTitle
                 return FindRecentFile(appId);
 
             return recent;
+        }
+
+        /// <summary>
+        /// Finds the full path of a recent file whose path holds the document's name. The jump list
+        /// that answered before for this document and process is asked first. The answer is exact
+        /// when nothing was found, or when the file was opened after refreshCacheIfBefore ago; an
+        /// older entry may still be the previous file of that name.
+        /// </summary>
+        public (string fullPath, bool exact) GetRecentFilePathDocument(string document, int processId)
+        {
+            lock (lockObject)
+            {
+                var eventHash = HashCode.Combine(document, processId);
+                var recent = Tmp(eventHash) is { } known ? FindRecentFile(known, document) : FindRecentFile(document);
+
+                if (recent.appId != null)
+                    eventCache.Set(eventHash, recent.appId);
+
+                return (recent.path, recent.path == null || recent.openTime >= DateTimeOffset.Now.Subtract(refreshCacheIfBefore));
+            }
         }
 
         private AutomaticDestinationWithTimestamp Tmp(int eventHash)
@@ -174,10 +194,10 @@ namespace Plugins.CustomTitle
 
             var autoJumpListPath = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                EmbeddedStrings.GetEmbeddedString(26918));
+                Strings.Lookup(26918));
 
             var dirInfo = new DirectoryInfo(autoJumpListPath);
-            var files = dirInfo.GetFiles(EmbeddedStrings.GetEmbeddedString(26707));
+            var files = dirInfo.GetFiles(Strings.Lookup(26707));
 
             // Folder files are kept only when written within the recent window and not on the app
             // ID filter list.
@@ -197,7 +217,7 @@ namespace Plugins.CustomTitle
             // Accepts a name directly under the base value with at most one backslash after it, or
             // the base value itself when the remainder is empty; a null or empty name never
             // matches.
-            if (trim.StartsWith(EmbeddedStrings.GetEmbeddedString(26855)) && trim.LastIndexOf('\\') == trim.IndexOf('\\')) return true;
+            if (trim.StartsWith(Strings.Lookup(26855)) && trim.LastIndexOf('\\') == trim.IndexOf('\\')) return true;
             if (trim == string.Empty) return true;
 
             return false;

@@ -47,3 +47,70 @@ namespace Finkit.ManicTime.Shared.Helpers
             Func<T, TKey> key, Func<T, TValue> value) => new(items.ToDictionary(key, value));
     }
 }
+
+namespace Finkit.ManicTime.Shared
+{
+    /// <summary>Keeps at most capacity values, each for lifetime; the least recently used goes first.</summary>
+    public class LruCache<TKey, TValue>
+    {
+        private readonly int capacity;
+        private readonly TimeSpan lifetime;
+        private readonly LinkedList<(TKey key, TValue value, DateTime stored)> order = new();
+        private readonly Dictionary<TKey, LinkedListNode<(TKey key, TValue value, DateTime stored)>> nodes = new();
+
+        public LruCache(int capacity, TimeSpan lifetime)
+        {
+            this.capacity = capacity;
+            this.lifetime = lifetime;
+        }
+
+        public TValue GetValueOrDefault(TKey key)
+        {
+            if (!nodes.TryGetValue(key, out var node))
+                return default;
+            order.Remove(node);
+            if (DateTime.UtcNow - node.Value.stored > lifetime)
+            {
+                nodes.Remove(key);
+                return default;
+            }
+            order.AddFirst(node);
+            return node.Value.value;
+        }
+
+        public void Set(TKey key, TValue value)
+        {
+            if (nodes.Remove(key, out var old))
+                order.Remove(old);
+            nodes[key] = order.AddFirst((key, value, DateTime.UtcNow));
+            if (nodes.Count > capacity)
+            {
+                nodes.Remove(order.Last!.Value.key);
+                order.RemoveLast();
+            }
+        }
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Helpers
+{
+    public static class IOHelper
+    {
+        /// <summary>Runs the action again, up to three times in all, while it fails with an IOException.</summary>
+        public static void PerformIOActionWithRetry(Action action)
+        {
+            for (var attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    action();
+                    return;
+                }
+                catch (System.IO.IOException) when (attempt < 3)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+            }
+        }
+    }
+}
