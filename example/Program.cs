@@ -90,7 +90,7 @@ switch (args.FirstOrDefault())
     var typeName = host.Timelines.FindTimelineTypeName(type);
     var timeline = host.Timelines.Create(typeName, typeName);
     foreach (var (name, value) in JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(file)))
-        timeline.Properties[name] = value;
+        timeline.Properties[name] = value.ValueKind == JsonValueKind.String ? value.GetString() : value;
     // Google's sign-in answers from the token stored for the timeline's key while it is fresh.
     if (timeline.GetPropertyValueOrDefault<string>("TimelineKey") is { } key)
         new FileDataStore(host.GetInstance<PluginContext>().ContentDir, true).StoreAsync(key,

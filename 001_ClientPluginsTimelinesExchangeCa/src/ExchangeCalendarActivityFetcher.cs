@@ -7,7 +7,6 @@ using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Extensions;
-using Finkit.ManicTime.Shared.Time;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -8,7 +8,6 @@ using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Ioc;
 using Finkit.ManicTime.Shared.ObjectBuilding;
 using Finkit.ManicTime.Shared.Plugins;
-using Finkit.ManicTime.Shared.Plugins.Activities;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using System;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
@@ -49,13 +48,21 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // side.
             timelineTypeRegistry.RegisterTimeline(timelineType = new TimelineType(pluginContext.Spec, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => _translator.GetTranslation(Name)).WithAllowMultipleInstances());
 
+            // Every timeline the host creates here, stored or new, is tracked by the shared
+            // credentials.
+            var credentials = serviceLocator.GetInstance<Office365Credentials>();
             timelineTypeRegistry.RegisterTimelineFactory<ExchangeCalendarTimeline>(
                 ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
-                () => new ExchangeCalendarTimeline(
-                    timelineType,
-                    ExchangeCalendarLoaderPluginConstants.SourceTypeName,
-                    ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
-                    timeline => timeline.TimelineType.GetDefaultDisplayName()));
+                () =>
+                {
+                    var created = new ExchangeCalendarTimeline(
+                        timelineType,
+                        ExchangeCalendarLoaderPluginConstants.SourceTypeName,
+                        ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
+                        timeline => timeline.TimelineType.GetDefaultDisplayName());
+                    credentials.TrackedCalendars.Add(created);
+                    return created;
+                });
             
             // Each activity entity is a SingleGroupActivity, matching the importer's one group per
             // call.
@@ -129,6 +136,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             get => GetPropertyValueOrDefault<string>(nameof(ExchangeCalendarId));
             set => Properties["ExchangeCalendarId"] = value;
+        }
+
+        /// <summary>
+        /// True when ExchangeCalendarImporter.GetEvents can read it: an access token, or a
+        /// protected password with an e-mail.
+        /// </summary>
+        public bool IsValid()
+        {
+            return AccessToken != null || (Properties.ContainsKey("PasswordProtected") && Properties.ContainsKey("Email"));
         }
 
         public ExchangeCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName) : base(timelineType, typeName, genericTypeName, getDefaultDisplayName)

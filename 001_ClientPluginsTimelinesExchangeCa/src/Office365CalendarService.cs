@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -6,6 +7,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using ClientPlugins.Timelines.ExchangeCalendar;
 using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Json;
@@ -33,15 +39,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // on the next line.
             await EnsureAuthenticated(timeline).ConfigureAwait(false);
 
-            AuthenticationHeaderValue auth = new AuthenticationHeaderValue(ResourceStrings.GetString(27201), _credentials.AccessToken);
+            AuthenticationHeaderValue auth = new AuthenticationHeaderValue(Strings.Lookup(27201), _credentials.AccessToken);
 
             using HttpClient httpClient = new HttpClient();
-            httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(ResourceStrings.GetString(27569)));
+            httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(Strings.Lookup(27569)));
             httpClient.DefaultRequestHeaders.Authorization = auth;
-            httpClient.DefaultRequestHeaders.Add(ResourceStrings.GetString(26658), ResourceStrings.GetString(26644));
+            httpClient.DefaultRequestHeaders.Add(Strings.Lookup(26658), Strings.Lookup(26644));
 
-            string dateFormat = ResourceStrings.GetString(27504);
-            HttpResponseMessage httpResponseMessage = await httpClient.GetAsync($"{ResourceStrings.GetString(27440)}{from.ToString(dateFormat)}{ResourceStrings.GetString(26878)}{to.ToString(dateFormat)}{ResourceStrings.GetString(26684)}").ConfigureAwait(false);
+            string dateFormat = Strings.Lookup(27504);
+            HttpResponseMessage httpResponseMessage = await httpClient.GetAsync($"{Strings.Lookup(27440)}{from.ToString(dateFormat)}{Strings.Lookup(26878)}{to.ToString(dateFormat)}{Strings.Lookup(26684)}").ConfigureAwait(false);
 
             // The body is read before the status check so a failure message can include the
             // server's reply.
@@ -49,12 +55,35 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             if (!httpResponseMessage.IsSuccessStatusCode)
             {
-                throw new Exception($"{ResourceStrings.GetString(26627)}{httpResponseMessage.StatusCode}{ResourceStrings.GetString(26732)}{text}");
+                throw new Exception($"{Strings.Lookup(26627)}{httpResponseMessage.StatusCode}{Strings.Lookup(26732)}{text}");
             }
 
             // Items come from a single property of the response object; a body that is not JSON
             // fails to parse and throws.
-            return JsonConvert.DeserializeObject<Office365CalendarItem[]>(JToken.Parse(text)[ResourceStrings.GetString(26719)].ToString(), JsonSettings.Default);
+            return JsonConvert.DeserializeObject<Office365CalendarItem[]>(JToken.Parse(text)[Strings.Lookup(26719)].ToString(), JsonSettings.Default);
+        }
+
+        /// <summary>
+        /// The calendar's meetings from where startShift says the range starts to the end of day
+        /// endDay, read a day at a time, as activities of the timeline under one group named after
+        /// the calendar. A non-empty query keeps the activities whose name contains it.
+        /// </summary>
+        public IEnumerable<Activity> GetActivities(Office365Credentials credentials, ExchangeCalendarTimeline calendar, string query,
+            string activityCategory, string calendarDisplayName, Timeline timeline, DayStartShift startShift, int endDay, IPE ipe)
+        {
+            var group = new Group { Timeline = timeline };
+            var end = (endDay + 1).AsStartDateTime(startShift);
+            var activities = new List<Activity>();
+            for (var from = startShift.Start; from < end; from = from.AddDays(1))
+            {
+                activities.AddRange(ExchangeCalendarImporter.GetEvents(calendar, () => group,
+                    () => new SingleGroupActivity { Timeline = timeline }, from, from.AddDays(1) < end ? from.AddDays(1) : end,
+                    this, ipe.Decrypt, startShift));
+            }
+
+            group.DisplayName = calendarDisplayName;
+            group.DisplayKey = calendarDisplayName;
+            return activities.Where(a => string.IsNullOrEmpty(query) || a.DisplayName.Contains(query, StringComparison.OrdinalIgnoreCase));
         }
 
         private void PersistConnection(ExchangeCalendarTimeline timeline)
@@ -75,7 +104,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             // Renews when the token expires within a margin of minutes from now, not only once it
             // has already expired.
-            if (_credentials.ValidUntilUtc < DateTime.UtcNow.Add(TimeSpan.FromMinutes(DataResources.GetDouble(0))))
+            if (_credentials.ValidUntilUtc < DateTime.UtcNow.Add(TimeSpan.FromMinutes(ConstantPool.GetDouble(0))))
             {
                 // With no cached token there is nothing to renew silently, so the user must sign
                 // in interactively.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Identity.Client;
 
@@ -27,6 +28,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         internal string Email { get; private set; }
         internal byte[] SerializedTokenCache { get; private set; }
         internal string SerializedTokenCacheFormat { get; private set; }
+
+        /// <summary>
+        /// Every Exchange timeline that the plug-in's timeline factory created.
+        /// </summary>
+        public List<ExchangeCalendarTimeline> TrackedCalendars { get; } = new List<ExchangeCalendarTimeline>();
 
         public void SetGlobalCredentials(AuthenticationResult authResult, byte[] serializedTokenCache, string serializedTokenCacheFormat)
         {

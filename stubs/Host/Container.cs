@@ -75,7 +75,10 @@ namespace Finkit.ManicTime.Shared.Plugins
                 return instance;
             if (type.IsInterface || type.IsAbstract)
                 throw new InvalidOperationException($"Nothing is registered for {type.FullName}.");
-            var constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First();
+            // The widest constructor whose arguments are all services, not values.
+            var constructor = type.GetConstructors()
+                .Where(c => c.GetParameters().All(p => p.ParameterType.IsClass && p.ParameterType != typeof(string) && !p.ParameterType.IsArray || p.ParameterType.IsInterface))
+                .OrderByDescending(c => c.GetParameters().Length).First();
             instance = constructor.Invoke(constructor.GetParameters().Select(p => GetInstance(p.ParameterType)).ToArray());
             return built[type] = instance;
         }

@@ -13,12 +13,23 @@ namespace Finkit.ManicTime.Common
 
 namespace Finkit.ManicTime.Shared.AppSettings
 {
-    /// <summary>The shift of the day start: a day runs from midnight plus the shift.</summary>
+    /// <summary>
+    /// The shift of the day start: a day runs from midnight plus the shift. Made from a day stamp
+    /// or a time, it also marks where a range starts, and the shift is that start's time of day.
+    /// </summary>
     public class DayStartShift
     {
         private readonly TimeSpan shift;
 
         public DayStartShift(TimeSpan shift) => this.shift = shift;
+
+        public DayStartShift(DateTime start) : this(start.TimeOfDay) => Start = start;
+
+        public DayStartShift(int day) : this(DateTime.MinValue.AddDays(day))
+        {
+        }
+
+        public DateTime Start { get; }
 
         public static implicit operator TimeSpan(DayStartShift dayStartShift) => dayStartShift.shift;
     }
@@ -32,6 +43,8 @@ namespace Finkit.ManicTime.Shared.AppSettings
         public GlobalAppSettings GetSnapshot() => this;
 
         public DayStartShift GetDayStartShift() => new(DayStartShift);
+
+        public string SynchronizedTimeline_ActivityCategory { get; set; }
     }
 }
 
@@ -44,6 +57,9 @@ namespace Finkit.ManicTime.Shared.DayStartShifting
 
         /// <summary>Where the shifted day that holds this time starts.</summary>
         public static DateTime AsStartDate(this DateTime time, TimeSpan dayStartShift) => (time - dayStartShift).Date + dayStartShift;
+
+        /// <summary>The time moved back by the shift, onto the unshifted calendar.</summary>
+        public static DateTime GetShiftedTime(this DateTime time, TimeSpan dayStartShift) => time - dayStartShift;
     }
 }
 
