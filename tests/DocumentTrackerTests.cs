@@ -1,10 +1,8 @@
 using System;
-using System.IO;
 using System.Linq;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Plugins.AutoCAD;
 using Plugins.AutoDeskInventor;
-using Plugins.BluebeamRevu;
 using Plugins.MsProject;
 using Xunit;
 
@@ -13,7 +11,7 @@ namespace Tests;
 public class DocumentTrackerTests
 {
     [Fact]
-    public void EveryDocumentPluginLoadsAndRegistersItsRetriever()
+    public void EveryPluginLoadsAndTheDocumentPluginsRegisterTheirRetrievers()
     {
         var host = new Finkit.ManicTime.Shared.Plugins.ServiceContainer();
         var loaded = host.LoadPlugins(typeof(Plugins.Acrobat.PluginRegistrator).Assembly).Select(t => t.FullName).ToArray();
@@ -23,6 +21,9 @@ public class DocumentTrackerTests
         Assert.Contains("Plugins.AutoDeskInventor.PluginRegistrator", loaded);
         Assert.Contains("Plugins.Visio.PluginRegistrator", loaded);
         Assert.Contains("Plugins.AutoCAD.PluginRegistrator", loaded);
+        Assert.Contains("ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarLoaderPlugin", loaded);
+        Assert.Contains("ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarLoaderPlugin", loaded);
+        Assert.Contains("ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarLoaderPlugin", loaded);
         var retrievers = host.GetAllInstances<IDocumentRetreiver>().Select(r => r.GetType().Name).ToArray();
         Assert.Contains("AcrobatRetreiver", retrievers);
         Assert.Contains("BluebeamRevuRetriever", retrievers);
