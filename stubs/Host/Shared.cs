@@ -23,7 +23,7 @@ namespace Finkit.ManicTime.Shared
 {
     public class ReadOnlyDictionary<TKey, TValue> : System.Collections.ObjectModel.ReadOnlyDictionary<TKey, TValue>
     {
-        public static readonly ReadOnlyDictionary<TKey, TValue> Empty = new(new Dictionary<TKey, TValue>());
+        public new static readonly ReadOnlyDictionary<TKey, TValue> Empty = new(new Dictionary<TKey, TValue>());
 
         public ReadOnlyDictionary(IDictionary<TKey, TValue> dictionary) : base(dictionary)
         {
