@@ -114,8 +114,6 @@ namespace Finkit.ManicTime.Client.Views
 
         public virtual bool IsLastPage => false;
 
-        public void Cancel() => OnCancel();
-
         protected virtual void OnCancel() => OnCloseRequested(MessageButtons.Cancel);
 
         protected void OnCloseRequested(MessageButtons result) => CloseRequested(result);
