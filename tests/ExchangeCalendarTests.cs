@@ -80,7 +80,7 @@ public class ExchangeCalendarTests : IClassFixture<EwsServerFixture>
         var (results, error) = LoadDay(timeline, Day);
 
         Assert.Null(error);
-        var activities = results[timeline].Activities.Where(a => a.StartTime < Day.AddDays(1)).OrderBy(a => a.StartTime).ToArray();
+        var activities = results[timeline].Activities;
         Assert.Equal(new[] { "Planning - Room 1  [Team, Q1]", "Review" }, activities.Select(a => a.DisplayName));
         Assert.Equal((Day.AddHours(14), Day.AddHours(15.5)), (activities[1].StartTime, activities[1].EndTime));
         Assert.All(activities, a => Assert.Equal("Work calendar", a.Group.DisplayName));

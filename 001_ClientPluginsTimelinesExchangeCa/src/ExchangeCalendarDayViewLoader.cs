@@ -53,7 +53,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         var activities = (from calendar in _credentials.TrackedCalendars.Where(c => c.IsValid())
                                           from activity in _office365CalenderService.GetActivities(_credentials, calendar, "", _globalAppSettings.SynchronizedTimeline_ActivityCategory,
                                             PluginConfiguration.GetTrackedCalenderDisplayName(calendar, _globalAppSettings), timeline,
-                                            new DayStartShift(fromLocalTime), toLocalTime.ToLocalDayStamp(), _iIpe)
+                                            new DayStartShift(fromLocalTime), toLocalTime.AddDays(-1).ToLocalDayStamp(), _iIpe)
                                           select activity).ToArray();
 
                         // Calendar meetings carry no folders, so an empty folder array is

@@ -30,12 +30,12 @@ namespace Plugins.MsProject
         private readonly Dictionary<string, DocumentInfo> _cache = new Dictionary<string, DocumentInfo>();
         protected override bool CheckForProcess(ApplicationInfo application) => string.Equals(application.ProcessName, "Winproj", StringComparison.OrdinalIgnoreCase);
         
+        protected override DocumentInfo GetDocumentInfo(ApplicationInfo application) => GetInfo();
+
         /// <summary>
         /// Returns null when the active window has no full path, so unsaved projects are not
         /// reported; on failure the exception propagates after the release below.
         /// </summary>
-        protected override DocumentInfo GetDocumentInfo(ApplicationInfo application) => GetInfo();
-
         private DocumentInfo GetInfo()
         {
             DocumentInfo result = null;
