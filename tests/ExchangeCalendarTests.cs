@@ -50,7 +50,7 @@ public class ExchangeCalendarTests : IClassFixture<EwsServerFixture>
 
     private ExchangeCalendarTimeline NewTimeline(string password = "secret")
     {
-        var timeline = (ExchangeCalendarTimeline)host.Timelines.Create("ExchangeCalendar", "ExchangeCalendar");
+        var timeline = (ExchangeCalendarTimeline)host.Timelines.Create(TypeName, TypeName);
         timeline.DisplayName = "Work calendar";
         if (password != null)
         {

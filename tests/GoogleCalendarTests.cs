@@ -58,7 +58,7 @@ public class GoogleCalendarTests : IClassFixture<GoogleServer>
 
     private GoogleCalendarTimeline NewTimeline()
     {
-        var timeline = (GoogleCalendarTimeline)host.Timelines.Create("GoogleCalendar", "GoogleCalendar");
+        var timeline = (GoogleCalendarTimeline)host.Timelines.Create("ManicTime/GoogleCalendar", "ManicTime/GoogleCalendar");
         timeline.TimelineKey = Guid.NewGuid().ToString();
         timeline.CalendarsToShow = new[] { "work", "home" };
         new FileDataStore(host.GetInstance<PluginContext>().ContentDir, true).StoreAsync(timeline.TimelineKey,

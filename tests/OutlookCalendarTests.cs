@@ -18,7 +18,7 @@ public class OutlookCalendarTests
         var timelines = Host.Load().Timelines;
 
         Assert.False(timelines.TimelineTypes[TypeName].AllowMultipleInstances);
-        var timeline = Assert.IsType<OutlookCalendarTimeline>(timelines.Create("OutlookCalendarTimeline", "OutlookCalendarTimeline"));
+        var timeline = Assert.IsType<OutlookCalendarTimeline>(timelines.Create(TypeName, TypeName));
         Assert.Same(timelines.TimelineTypes[TypeName], timeline.TimelineType);
         Assert.IsType<OutlookCalendarDayViewLoader>(timelines.DayViewLoaders[TypeName]);
         Assert.IsType<OutlookCalendarActivityFetcher>(timelines.ActivityFetchers[TypeName]);

@@ -41,7 +41,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
         public async Task GetColors(string timelineKey)
         {
-            var service = new CalendarService(new BaseClientService.Initializer
+            using var service = new CalendarService(new BaseClientService.Initializer
             {
                 HttpClientInitializer = await GetCredentialsAsync(timelineKey, CancellationToken.None),
                 ApplicationName = "Google Calendar API for ManicTime",
@@ -82,7 +82,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 await GetColors(timelineKey);
             }
 
-            var service = new CalendarService(new BaseClientService.Initializer
+            using var service = new CalendarService(new BaseClientService.Initializer
             {
                 HttpClientInitializer = await GetCredentialsAsync(timelineKey, CancellationToken.None),
                 ApplicationName = "Google Calendar API for ManicTime",
@@ -123,13 +123,22 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             // its own event.
             eventRequest.SingleEvents = true;
 
-            return await eventRequest.ExecuteAsync();
+            // Every further result page is added to the first one, so no event in the span is lost.
+            var events = await eventRequest.ExecuteAsync();
+            for (var page = events; page.NextPageToken != null;)
+            {
+                eventRequest.PageToken = page.NextPageToken;
+                page = await eventRequest.ExecuteAsync();
+                events.Items = events.Items.Concat(page.Items).ToList();
+            }
+
+            return events;
         }
 
         public async Task<Wizard.GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
         {
             var credential = await GetCredentialsAsync(timelineKey, CancellationToken.None);
-            var service = new CalendarService(new BaseClientService.Initializer
+            using var service = new CalendarService(new BaseClientService.Initializer
             {
                 HttpClientInitializer = credential,
                 ApplicationName = "Google Calendar API for ManicTime",

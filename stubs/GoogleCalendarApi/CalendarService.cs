@@ -115,6 +115,9 @@ namespace Google.Apis.Calendar.v3
             [RequestParameter("singleEvents", RequestParameterType.Query)]
             public virtual bool? SingleEvents { get; set; }
 
+            [RequestParameter("pageToken", RequestParameterType.Query)]
+            public virtual string PageToken { get; set; }
+
             public override string MethodName => "list";
             public override string RestPath => "calendars/{calendarId}/events";
 
@@ -125,6 +128,7 @@ namespace Google.Apis.Calendar.v3
                 RequestParameters.Add("timeMin", new Parameter { Name = "timeMin", IsRequired = false, ParameterType = "query" });
                 RequestParameters.Add("timeMax", new Parameter { Name = "timeMax", IsRequired = false, ParameterType = "query" });
                 RequestParameters.Add("singleEvents", new Parameter { Name = "singleEvents", IsRequired = false, ParameterType = "query" });
+                RequestParameters.Add("pageToken", new Parameter { Name = "pageToken", IsRequired = false, ParameterType = "query" });
             }
         }
     }

@@ -37,6 +37,7 @@ namespace Google.Apis.Calendar.v3.Data
     public class Events : IDirectResponseSchema
     {
         [JsonProperty("items")] public virtual IList<Event> Items { get; set; }
+        [JsonProperty("nextPageToken")] public virtual string NextPageToken { get; set; }
         public virtual string ETag { get; set; }
     }
 

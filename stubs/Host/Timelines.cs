@@ -215,7 +215,7 @@ namespace Finkit.ManicTime.Client.ActivityTimelines
     public class TimelineHost : ITimelineTypeRegistry, ISourceTypeRegistry, ITimelineFactory, ITimelineEntityFactory
     {
         public Dictionary<string, TimelineType> TimelineTypes { get; } = new();
-        public Dictionary<string, (Type type, Func<Timeline> create)> TimelineFactories { get; } = new();
+        public Dictionary<string, Func<Timeline>> TimelineFactories { get; } = new();
         public Dictionary<string, Func<object>> EntityFactories { get; } = new();
         public Dictionary<string, SourceType> SourceTypes { get; } = new();
         public Dictionary<string, IActivityFetcher> ActivityFetchers { get; } = new();
@@ -225,7 +225,7 @@ namespace Finkit.ManicTime.Client.ActivityTimelines
         public void RegisterTimeline(TimelineType timelineType) => TimelineTypes[timelineType.Name] = timelineType;
 
         public void RegisterTimelineFactory<T>(string timelineTypeName, Func<T> create) where T : Timeline =>
-            TimelineFactories[timelineTypeName] = (typeof(T), create);
+            TimelineFactories[timelineTypeName] = create;
 
         public void RegisterTimelineEntityFactory<T>(string timelineTypeName, Func<T> create) =>
             EntityFactories[timelineTypeName] = () => create();
@@ -239,19 +239,20 @@ namespace Finkit.ManicTime.Client.ActivityTimelines
         public void RegisterAddTimelineViewModelFactory(string timelineTypeName, Func<object> create) =>
             AddTimelineViewModelFactories[timelineTypeName] = create;
 
-        /// <summary>The registered type's full name, the part after its slash, or its timeline class's name.</summary>
+        /// <summary>The registered type's full name from itself or the part after its slash (the example's argument).</summary>
         public string FindTimelineTypeName(string name) => TimelineFactories.Keys.FirstOrDefault(key =>
-            key == name || key.EndsWith("/" + name) || TimelineFactories[key].type.Name == name)
+            key == name || key.EndsWith("/" + name))
             ?? throw new ArgumentException($"No timeline type {name} is registered.");
 
+        /// <summary>The timeline from the factory registered under exactly this name, as the host keys it.</summary>
         public Timeline Create(string timelineTypeName, string genericTypeName) =>
-            TimelineFactories[FindTimelineTypeName(timelineTypeName)].create();
+            TimelineFactories[timelineTypeName]();
 
         public T Create<T>(Timeline timeline)
         {
             if (typeof(T) == typeof(Group))
                 return (T)(object)new Group { Timeline = timeline };
-            var entity = EntityFactories[FindTimelineTypeName(timeline.TypeName)]();
+            var entity = EntityFactories[timeline.TypeName]();
             if (entity is Activity activity)
                 activity.Timeline = timeline;
             return (T)entity;

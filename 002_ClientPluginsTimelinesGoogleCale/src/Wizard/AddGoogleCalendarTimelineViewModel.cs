@@ -134,7 +134,16 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             {
                 this.Title = !string.IsNullOrEmpty(this.State.EditedTimeline.DisplayName) ? this.State.EditedTimeline.DisplayName : Translation.Current["TimelineTitle_NewTimeline"];
 
-                await ShowCalendarList();
+                // Offline or with an expired credential the list fails; the error is shown
+                // instead of escaping this async void handler.
+                try
+                {
+                    await ShowCalendarList();
+                }
+                catch (Exception ex)
+                {
+                    this.Error = ex;
+                }
             }
 
             // Sign-in is offered only for a new timeline; an edited one keeps the account it was
@@ -167,15 +176,19 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 this.IsRefreshing = false;
                 this.cancellationTokenSource = null;
             }
-            // The list is loaded even when sign-in failed or was cancelled; its own failure
-            // replaces Error with the newer exception.
-            try
+            // The list is loaded only with a credential, since loading it without one would open
+            // a sign-in prompt that cannot be cancelled; its own failure replaces Error with the
+            // newer exception.
+            if (this.credential != null)
             {
-                await this.ShowCalendarList();
-            }
-            catch (Exception ex)
-            {
-                this.Error = ex;
+                try
+                {
+                    await this.ShowCalendarList();
+                }
+                catch (Exception ex)
+                {
+                    this.Error = ex;
+                }
             }
             // Raised once by hand because the setter below raises nothing when the value is
             // already true.
@@ -254,9 +267,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             }
             else
             {
-                calendarTimeline = (GoogleCalendarTimeline)this.timelineFactory.Create("GoogleCalendar", "GoogleCalendar");
+                calendarTimeline = (GoogleCalendarTimeline)this.timelineFactory.Create(GoogleCalendarLoaderPlugin.TimelineTypeName, GoogleCalendarLoaderPlugin.TimelineTypeName);
                 calendarTimeline.SourceAddress = "";
-                calendarTimeline.SourceTypeName = "GoogleCalendar";
+                calendarTimeline.SourceTypeName = GoogleCalendarLoaderPlugin.SourceTypeName;
                 calendarTimeline.TimelineKey = TimelineKey;
             }
 
@@ -264,7 +277,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             // The refresh interval is fixed at five minutes on every save, overwriting any earlier
             // value.
             calendarTimeline.UpdateInterval = TimeSpan.FromMinutes(5.0);
-            var checkedItems = this.CalendarList.Where<GoogleCalendarListItem>(it => it.IsChecked).ToArray();
+            // A list that failed to load is null and counts as nothing ticked.
+            var checkedItems = (this.CalendarList ?? Array.Empty<GoogleCalendarListItem>()).Where<GoogleCalendarListItem>(it => it.IsChecked).ToArray();
 
             // With no calendar ticked the timeline is not saved and the page stays open, with the
             // error shown through the Error setter.
