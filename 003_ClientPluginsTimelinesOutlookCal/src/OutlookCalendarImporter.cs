@@ -179,9 +179,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                 activity.Group = nonOutlookGroupsDictionary[key.ToLower()];
                             }
 
-                            // Body and id go on separate lines; with only one of them, that one is
-                            // stored alone, and with neither, an empty string.
-                            activity.AdditionalData = string.IsNullOrEmpty(body) && string.IsNullOrEmpty(globalAppointmentId) ? "" : string.IsNullOrEmpty(body) ? globalAppointmentId : (string.IsNullOrEmpty(globalAppointmentId) ? $@"GlobalAppointmentID: {body}" : $@"GlobalAppointmentID: {body}" + System.Environment.NewLine + $@"{globalAppointmentId}");
+                            // Body and labelled id go on separate lines; with only one of them, that
+                            // one is stored alone, and with neither, an empty string.
+                            activity.AdditionalData = string.IsNullOrEmpty(body) && string.IsNullOrEmpty(globalAppointmentId) ? "" : string.IsNullOrEmpty(body) ? globalAppointmentId : (string.IsNullOrEmpty(globalAppointmentId) ? body : body + System.Environment.NewLine + $@"GlobalAppointmentID: {globalAppointmentId}");
 
                             if (allDayEvent)
                             {
@@ -208,6 +208,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         appointmentItemObj = filteredItemsObj.GetType().InvokeMember("GetNext", BindingFlags.InvokeMethod, null, filteredItemsObj, null);
                     }
 
+                    Marshal.ReleaseComObject(filteredItemsObj);
                     Marshal.ReleaseComObject(itemsObj);
                     Marshal.ReleaseComObject(outlookCalendarFolder);
                 }

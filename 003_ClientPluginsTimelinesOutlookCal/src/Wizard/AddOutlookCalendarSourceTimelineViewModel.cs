@@ -242,10 +242,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                 OutlookCalendarTimeline timeline;
                 if (this.State.EditedTimeline == null)
                 {
-                    // Factory arguments and SourceTypeName use the type name as a key, so renaming
-                    // the class changes that key.
-                    timeline = (OutlookCalendarTimeline)this.timelineFactory.Create(nameof(OutlookCalendarTimeline), nameof(OutlookCalendarTimeline));
-                    timeline.SourceTypeName = nameof(OutlookCalendarTimeline);
+                    // Factory arguments and SourceTypeName use the names the plug-in registered.
+                    timeline = (OutlookCalendarTimeline)this.timelineFactory.Create(OutlookCalendarLoaderPlugin.TimelineTypeName, OutlookCalendarLoaderPlugin.TimelineTypeName);
+                    timeline.SourceTypeName = OutlookCalendarLoaderPlugin.SourceTypeName;
                 }
                 else
                 {
