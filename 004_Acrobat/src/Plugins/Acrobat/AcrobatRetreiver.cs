@@ -16,8 +16,8 @@ namespace Plugins.Acrobat
 	public class AcrobatRetreiver : DocumentRetreiverBase
 	{
 		/// <summary>
-		/// Once set, every later call returns null for the life of this instance; nothing resets
-		/// it.
+		/// Set only when Acrobat refuses access; then every later call returns null for the life
+		/// of this instance; nothing resets it.
 		/// </summary>
 		bool isPermissionException = false;
 		string prevWindowTitle;
@@ -84,9 +84,10 @@ namespace Plugins.Acrobat
 			}
 			catch (Exception ex)
 			{
-				// Any exception type ends up here, not only permission failures.
+				// Any exception type ends up here; only a permission failure stops later lookups.
 				ApplicationLog.WriteError(ex);
-				isPermissionException = ConstantPool.GetInt(3) != 0;
+				if (ex.GetBaseException() is UnauthorizedAccessException)
+					isPermissionException = ConstantPool.GetInt(3) != 0;
 			}
 			finally
 			{
