@@ -1,3 +1,7 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Plugins.CustomTitle;
 using Xunit;
@@ -36,5 +40,45 @@ public class CustomTitleTests
         Assert.Null(cache.GetOrClearFromCache(new ApplicationInfo { ProcessName = "notepad", WindowTitle = "b.txt - Editor", ProcessId = 7 }));
         Assert.False(cache.CheckJumpListFileRetryExceeded(false));
         Assert.Null(cache.GetOrClearFromCache(window));
+    }
+
+    private static (CustomTitleFileWatcher, string) StartWatcher(EventHandler changed)
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "CustomTitle", "CustomTitle.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllText(path, "old");
+        var watcher = new CustomTitleFileWatcher(path);
+        watcher.Changed += changed;
+        watcher.Start();
+        return (watcher, path);
+    }
+
+    [Fact]
+    public void RulesSavedByRenamingATemporaryFileOntoThemAreSeen()
+    {
+        var changed = new ManualResetEventSlim();
+        var (watcher, path) = StartWatcher((_, _) => changed.Set());
+
+        File.WriteAllText(path + ".tmp", "new");
+        File.Move(path + ".tmp", path, true);
+
+        Assert.True(changed.Wait(TimeSpan.FromSeconds(10)));
+        watcher.Stop();
+    }
+
+    [Fact]
+    public void StoppingWhileAChangeHandlerWaitsForTheStoppersLockDoesNotDeadlock()
+    {
+        var retrieverLock = new object();
+        var entered = new ManualResetEventSlim();
+        var (watcher, path) = StartWatcher((_, _) => { entered.Set(); lock (retrieverLock) { } });
+
+        lock (retrieverLock)
+        {
+            File.AppendAllText(path, "changed");
+            Assert.True(entered.Wait(TimeSpan.FromSeconds(10)));
+            // As the retriever's Dispose does: stop the watcher while holding its own lock.
+            Assert.True(Task.Run(watcher.Stop).Wait(TimeSpan.FromSeconds(5)));
+        }
     }
 }

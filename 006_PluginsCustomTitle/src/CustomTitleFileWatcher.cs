@@ -107,9 +107,11 @@ namespace Plugins.CustomTitle
                 {
                     return;
                 }
-
-                OnFileWatced();
             }
+
+            // Raised outside the lock, so a handler that waits for a lock held by a caller of Stop
+            // cannot deadlock with it.
+            OnFileWatced();
         }
 
         private void OnFileWatced(object state, RenamedEventArgs eventArgs)
@@ -123,7 +125,10 @@ namespace Plugins.CustomTitle
             {
                 OnFileWatced();
             }
-            else if (string.Compare(eventArgs.OldFullPath, applicationStatePath, StringComparison.OrdinalIgnoreCase) == 0)
+            // The file was renamed away, or another file, such as an editor's temporary copy, was
+            // renamed onto it.
+            else if (string.Compare(eventArgs.OldFullPath, applicationStatePath, StringComparison.OrdinalIgnoreCase) == 0
+                || string.Compare(eventArgs.FullPath, applicationStatePath, StringComparison.OrdinalIgnoreCase) == 0)
             {
                 OnFileWatced();
             }

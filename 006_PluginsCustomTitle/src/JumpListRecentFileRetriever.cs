@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Logging;
 using JumpList;
 using JumpList.Automatic;
 
@@ -76,7 +77,8 @@ namespace Plugins.CustomTitle
             // folder scan happens only if it yields no match.
             ClearCache(beforeThis);
 
-            var recent = FindRecentFile(appId, new[] { beforeThis });
+            // The cache holds the reloaded jump list when its file was rewritten.
+            var recent = FindRecentFile(appId, destCache.GetValueOrDefault(beforeThis.AutomaticDestination.AppId.AppId) ?? beforeThis);
             // Falls back to refreshing and searching every cached jump list when the single one
             // has no matching entry.
             if (recent.path == null)
@@ -165,8 +167,17 @@ namespace Plugins.CustomTitle
                 // timestamp, so unchanged files are not parsed again.
                 if (cachedDest is null || filesWithIdAndTimestamp.LastWriteTime > cachedDest.Timestamp)
                 {
-                    var dest = JumpList.JumpList.LoadAutoJumplist(filesWithIdAndTimestamp.FilePath);
-                    destCache[filesWithIdAndTimestamp.AppId] = new AutomaticDestinationWithTimestamp(dest, filesWithIdAndTimestamp.LastWriteTime);
+                    // A corrupt or locked jump list is logged and skipped, so the others are still
+                    // refreshed.
+                    try
+                    {
+                        var dest = JumpList.JumpList.LoadAutoJumplist(filesWithIdAndTimestamp.FilePath);
+                        destCache[filesWithIdAndTimestamp.AppId] = new AutomaticDestinationWithTimestamp(dest, filesWithIdAndTimestamp.LastWriteTime);
+                    }
+                    catch (Exception ex)
+                    {
+                        ApplicationLog.WriteError(ex);
+                    }
                 }
             }
 
