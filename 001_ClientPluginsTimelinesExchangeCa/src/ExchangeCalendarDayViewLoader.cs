@@ -40,13 +40,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             ThreadHelper.QueueUserWorkItem(() =>
             {
+                Dictionary<Timeline, DayViewLoadResult> result;
                 try
                 {
                     // Results cover the currently tracked timelines, not the keys passed in, so
                     // the returned dictionary may differ from timelinesWithTimestamps.
                     var timelines = PluginConfiguration.TrackedTimelines(_credentials, _timelineEntityFactory).ToArray();
 
-                    var result = timelines.ToDictionary(a => a, timeline =>
+                    result = timelines.ToDictionary(a => a, timeline =>
                     {
                         // Every tracked calendar is queried once per timeline, so n timelines
                         // cause n requests for each calendar.
@@ -60,15 +61,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         // returned.
                         return new DayViewLoadResult(activities, new Folder[0]);
                     });
-
-                    onLoadComplete(result, null);
                 }
                 catch (Exception exception)
                 {
                     // On any failure each requested timeline is mapped to null, so callers see one
                     // shared exception rather than partial results.
                     onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), exception);
+                    return;
                 }
+
+                // Called outside the try, so a callback that throws is not called a second time.
+                onLoadComplete(result, null);
             });
         }
     }

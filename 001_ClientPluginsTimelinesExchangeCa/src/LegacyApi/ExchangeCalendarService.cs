@@ -32,7 +32,19 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
                 MaxEntriesReturnedSpecified = true
             };
 
-            return GetCalendarItems(client, cvt);
+            // The channel is closed after the call, or aborted when the call or the close fails,
+            // so no connection is left open.
+            try
+            {
+                var items = GetCalendarItems(client, cvt);
+                client.Close();
+                return items;
+            }
+            catch
+            {
+                client.Abort();
+                throw;
+            }
         }
 
         static IEnumerable<CalendarItemType> GetCalendarItems(ExchangeServicePortTypeClient client, CalendarViewType calendarView)

@@ -148,10 +148,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 {
                     this._credentials.SetGlobalCredentialsFromTimelineOptions(editedTimeline);
                 }
-                // Tool tips are switched off before the automatic test so that opening an existing
-                // timeline stays quiet.
+                // Tool tips are switched off for the automatic test alone, so that opening an
+                // existing timeline stays quiet; TestConnection reads the flag before its first
+                // await, so a test the user starts later shows them again.
                 this._showToolTips = false;
                 this.TestConnection();
+                this._showToolTips = true;
             }
         }
 
@@ -166,7 +168,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             try
             {
                 // Token refresh comes first so the calendar probe below runs with current
-                // credentials; _showToolTips is false when an existing timeline is being edited.
+                // credentials; _showToolTips is false only for the automatic test of an opened timeline.
                 await this._authentication.RefreshTokenSilentlyAsync(this._showToolTips).ConfigureAwait(false);
                 // A one-day probe using today's date for both ends; only success or failure
                 // matters, so the items are discarded.
