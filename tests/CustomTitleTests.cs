@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Threading;
-using System.Threading.Tasks;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Plugins.CustomTitle;
 using Xunit;
@@ -78,7 +77,9 @@ public class CustomTitleTests
             File.AppendAllText(path, "changed");
             Assert.True(entered.Wait(TimeSpan.FromSeconds(10)));
             // As the retriever's Dispose does: stop the watcher while holding its own lock.
-            Assert.True(Task.Run(watcher.Stop).Wait(TimeSpan.FromSeconds(5)));
+            var stopper = new Thread(watcher.Stop);
+            stopper.Start();
+            Assert.True(stopper.Join(TimeSpan.FromSeconds(5)));
         }
     }
 }
