@@ -244,7 +244,6 @@ namespace Finkit.ManicTime.Client.ActivityTimelines
             key == name || key.EndsWith("/" + name))
             ?? throw new ArgumentException($"No timeline type {name} is registered.");
 
-        /// <summary>The timeline from the factory registered under exactly this name, as the host keys it.</summary>
         public Timeline Create(string timelineTypeName, string genericTypeName) =>
             TimelineFactories[timelineTypeName]();
 

@@ -242,7 +242,6 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                 OutlookCalendarTimeline timeline;
                 if (this.State.EditedTimeline == null)
                 {
-                    // Factory arguments and SourceTypeName use the names the plug-in registered.
                     timeline = (OutlookCalendarTimeline)this.timelineFactory.Create(OutlookCalendarLoaderPlugin.TimelineTypeName, OutlookCalendarLoaderPlugin.TimelineTypeName);
                     timeline.SourceTypeName = OutlookCalendarLoaderPlugin.SourceTypeName;
                 }
