@@ -21,16 +21,16 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly Office365Credentials _credentials;
         private readonly Office365CalendarService _office365CalenderService;
-        private readonly IPE _iIpe;
+        private readonly IPE _ipe;
         private readonly GlobalAppSettings _globalAppSettings;
 
         public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials,
-            Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+            Office365CalendarService office365CalenderService, IPE ipe, GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
             _office365CalenderService = office365CalenderService;
-            _iIpe = iIpe;
+            _ipe = ipe;
             _globalAppSettings = globalAppSettings;
         }
 
@@ -44,7 +44,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                               from activity in _office365CalenderService.GetActivities(_credentials, calendar, query, 
                                             _globalAppSettings.SynchronizedTimeline_ActivityCategory,
                                             PluginConfiguration.GetTrackedCalenderDisplayName(calendar, _globalAppSettings), 
-                                            timeline, startShift, endDate, _iIpe)
+                                            timeline, startShift, endDate, _ipe)
                               orderby activity.EndTime
                               select activity).ToArray();
 

@@ -19,16 +19,16 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly Office365Credentials _credentials;
         private readonly Office365CalendarService _office365CalenderService;
-        private readonly IPE _iIpe;
+        private readonly IPE _ipe;
         private readonly GlobalAppSettings _globalAppSettings;
 
         public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials,
-            Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+            Office365CalendarService office365CalenderService, IPE ipe, GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
             _office365CalenderService = office365CalenderService;
-            _iIpe = iIpe;
+            _ipe = ipe;
             _globalAppSettings = globalAppSettings;
         }
 
@@ -54,7 +54,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         var activities = (from calendar in _credentials.TrackedCalendars.Where(c => c.IsValid())
                                           from activity in _office365CalenderService.GetActivities(_credentials, calendar, "", _globalAppSettings.SynchronizedTimeline_ActivityCategory,
                                             PluginConfiguration.GetTrackedCalenderDisplayName(calendar, _globalAppSettings), timeline,
-                                            new DayStartShift(fromLocalTime), toLocalTime.AddDays(-1).ToLocalDayStamp(), _iIpe)
+                                            new DayStartShift(fromLocalTime), toLocalTime.AddDays(-1).ToLocalDayStamp(), _ipe)
                                           select activity).ToArray();
 
                         // Calendar meetings carry no folders, so an empty folder array is

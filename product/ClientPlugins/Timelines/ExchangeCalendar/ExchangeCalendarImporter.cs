@@ -29,7 +29,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 if (timeline.Properties.TryGetValue("Email", out var email))
                 {
                     var events = ExchangeCalendarService.GetCalendarItems((string) email, decryptPassword((string) password), from, to);
-                    return MyMethod(getNewActivity, getNewGroup, events.ToArray(), from, to, dayStartShift);
+                    return ToActivities(getNewActivity, getNewGroup, events.ToArray(), from, to, dayStartShift);
                 }
             }
 
@@ -37,7 +37,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 // Blocks on the async call, so any failure surfaces here as an AggregateException.
                 var events = office365CalenderService.GetCalendarItems(from, to, timeline).Result;
-                return MyMethod(getNewActivity, getNewGroup, events, from, to, dayStartShift);
+                return ToActivities(getNewActivity, getNewGroup, events, from, to, dayStartShift);
             }
             // Reached when neither a password with an email nor an access token is present.
             throw new Exception("Exchange calendar timeline is not an Office 365 or password protected timeline.");
@@ -47,7 +47,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         /// Maps Office 365 items; the sibling overload does the same for Exchange web service items
         /// and both must stay in step.
         /// </summary>
-        private static Activity[] MyMethod(Func<Activity> getNewActivity, Func<Group> getNewGroup, Office365CalendarItem[] liCalendarItems, DateTime start, DateTime end, TimeSpan dayStartShift) 
+        private static Activity[] ToActivities(Func<Activity> getNewActivity, Func<Group> getNewGroup, Office365CalendarItem[] calendarItems, DateTime start, DateTime end, TimeSpan dayStartShift) 
         {
             var list = new List<Activity>();
             var group = getNewGroup.Invoke();
@@ -57,34 +57,34 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             group.SourceId = "";
             group.DisplayKey = group.DisplayName;
             group.Color = ColorHelper.RgbValuesToColor(0xA2, 0x9F, 0xD6);
-            for (int i = 0; i < liCalendarItems.Length; i++)
+            for (int i = 0; i < calendarItems.Length; i++)
             {
-                var exchangeActivity = liCalendarItems[i];
-                if (exchangeActivity.isAllDay)
+                var calendarItem = calendarItems[i];
+                if (calendarItem.isAllDay)
                 {
                     // An all-day item is kept only when its start equals the shifted start of the
                     // requested day; others are skipped.
-                    if (start.GetShiftedTime(dayStartShift) != exchangeActivity.start.dateTime) //Skip activities that start 24 hours before requested date
+                    if (start.GetShiftedTime(dayStartShift) != calendarItem.start.dateTime) //Skip activities that start 24 hours before requested date
                     {
                         continue;
                     }
                 }
                 var activity = getNewActivity.Invoke();
-                activity.SourceId = exchangeActivity.id;
+                activity.SourceId = calendarItem.id;
                 
                 var categories = "";
-                if (exchangeActivity.categories != null && exchangeActivity.categories.Count > 0)
-                    categories = " [" + string.Join(", ", exchangeActivity.categories) + "]";
+                if (calendarItem.categories != null && calendarItem.categories.Count > 0)
+                    categories = " [" + string.Join(", ", calendarItem.categories) + "]";
 
                 // Location is read without a null check on location itself, only on its display
                 // name.
-                var location = string.IsNullOrEmpty(exchangeActivity.location.displayName) ? "" : " - " + exchangeActivity.location.displayName + " ";
+                var location = string.IsNullOrEmpty(calendarItem.location.displayName) ? "" : " - " + calendarItem.location.displayName + " ";
                 // Example: subject "Sync", location "Room 1", categories A and B give "Sync - Room
                 // 1  [A, B]".
-                activity.DisplayName = exchangeActivity.subject + location + categories;
-                activity.AdditionalData = exchangeActivity.subject;
+                activity.DisplayName = calendarItem.subject + location + categories;
+                activity.AdditionalData = calendarItem.subject;
                 activity.Group = group;
-                if (exchangeActivity.isAllDay)
+                if (calendarItem.isAllDay)
                 {
                     // All-day items span the whole requested range and are marked inactive.
                     activity.StartTime = start;
@@ -95,8 +95,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 {
                     // Clamps the meeting to the requested range, so a meeting that began before
                     // start shows from start.
-                    activity.StartTime = start > exchangeActivity.start.dateTime.ToLocalTime() ? start : exchangeActivity.start.dateTime.ToLocalTime();
-                    activity.EndTime = end < exchangeActivity.end.dateTime.ToLocalTime() ? end : exchangeActivity.end.dateTime.ToLocalTime();
+                    activity.StartTime = start > calendarItem.start.dateTime.ToLocalTime() ? start : calendarItem.start.dateTime.ToLocalTime();
+                    activity.EndTime = end < calendarItem.end.dateTime.ToLocalTime() ? end : calendarItem.end.dateTime.ToLocalTime();
                 }
                 list.Add(activity);
             }
@@ -104,7 +104,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             return list.ToArray();
         }
 
-        private static Activity[] MyMethod(Func<Activity> getNewActivity, Func<Group> getNewGroup, CalendarItemType[] calendarItems, DateTime start, DateTime end, TimeSpan dayStartShift)
+        private static Activity[] ToActivities(Func<Activity> getNewActivity, Func<Group> getNewGroup, CalendarItemType[] calendarItems, DateTime start, DateTime end, TimeSpan dayStartShift)
         {
             var list = new List<Activity>();
             var group = getNewGroup.Invoke();

@@ -10,7 +10,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     {
         private readonly Office365Credentials _credentials;
         private byte[] _serializedTokenCache;
-        private const string RedirectUrl = "MsalV3";
+        private const string SerializedTokenCacheFormat = "MsalV3";
 
         public Office365Authentication(Office365Credentials globalCredentials)
         {
@@ -32,7 +32,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 .ExecuteAsync();
             // The field now holds the cache that SaveTokenCache captured during ExecuteAsync, so
             // it is stored together with the new token.
-            _credentials.SetGlobalCredentials(result, _serializedTokenCache, RedirectUrl);
+            _credentials.SetGlobalCredentials(result, _serializedTokenCache, SerializedTokenCacheFormat);
         }
 
         public async Task RefreshTokenSilentlyAsync(bool shouldAuthenticate)
@@ -62,7 +62,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 var result = await publicClientApplication
                     .AcquireTokenSilent(new []{ "https://outlook.office365.com/Calendars.Read"}, accounts.FirstOrDefault())
                     .ExecuteAsync();
-                _credentials.SetGlobalCredentials(result, _serializedTokenCache, RedirectUrl);
+                _credentials.SetGlobalCredentials(result, _serializedTokenCache, SerializedTokenCacheFormat);
             }
             catch (Exception e)
             {

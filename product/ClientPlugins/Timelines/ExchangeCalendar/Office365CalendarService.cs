@@ -96,8 +96,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             // Blocks until the save completes, then copies the returned timestamp so the in-memory
             // timeline matches the stored one.
-            Timeline timeline1 = _timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result;
-            timeline.Timestamp = timeline1.Timestamp;
+            timeline.Timestamp = _timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result.Timestamp;
         }
 
         private async Task EnsureAuthenticated(ExchangeCalendarTimeline timeline)

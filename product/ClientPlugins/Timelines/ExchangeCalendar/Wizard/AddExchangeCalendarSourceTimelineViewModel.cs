@@ -109,14 +109,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
           ITimelineEntityFactory timelineEntityFactory,
           Office365Credentials credentials,
           Office365Authentication authentication,
-          Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+          Office365CalendarService office365CalenderService, IPE ipe, GlobalAppSettings globalAppSettings)
         {
             _timelineFactory = timelineFactory;
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
             _authentication = authentication;
             _office365CalenderService = office365CalenderService;
-            _ipe = iIpe;
+            _ipe = ipe;
             _globalAppSettings = globalAppSettings;
             this.Name = Translation.Current["Timelines/ExchangeCalendar/AddExchangeCalendarSourceTimelineDialogTitle"];
             this.Title = Translation.Current["Timelines/ExchangeCalendar/AddExchangeCalendarSourceTimelineDialogTitle"];
