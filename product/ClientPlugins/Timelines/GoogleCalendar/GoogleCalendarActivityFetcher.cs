@@ -44,8 +44,8 @@ public class GoogleCalendarActivityFetcher : IActivityFetcher
                 () => _timelineEntityFactory.Create<Group>(timeline),
                 () => _timelineEntityFactory.Create<Activity>(timeline),
                 ((GoogleCalendarTimeline)timeline).CalendarsToShow,
-                day.AsStartDateTime((TimeSpan)dayStartShift),
-                (day + 1).AsStartDateTime((TimeSpan)dayStartShift));
+                day.AsStartDateTime(dayStartShift),
+                (day + 1).AsStartDateTime(dayStartShift));
 
             // Ordering is only within one day; combined with the newest-first day loop the whole
             // sequence comes out latest-ending first.

@@ -57,9 +57,7 @@ public class GoogleCalendarLoaderPlugin
 				.WithIcon32Path("ClientPlugins/Timelines/GoogleCalendar/started.png")
 				.WithGetDescription(() => translator.GetTranslation("ManicTime.Plugin.GoogleCalendar.SourceTypeText")));
 				
-		// The cast throws at startup if GoogleCalendarActivityFetcher does not implement
-		// IActivityFetcher.
-		sourceTypeRegistry.RegisterActivityFetcher(TimelineTypeName, (IActivityFetcher)objectBuilder.Build<GoogleCalendarActivityFetcher>());
+		sourceTypeRegistry.RegisterActivityFetcher(TimelineTypeName, objectBuilder.Build<GoogleCalendarActivityFetcher>());
 		sourceTypeRegistry.RegisterAddTimelineViewModelFactory(TimelineTypeName, serviceLocator.GetInstance<AddGoogleCalendarTimelineViewModel>);
 		
 		var dayViewLoader = objectBuilder.Build<GoogleCalendarDayViewLoader>();

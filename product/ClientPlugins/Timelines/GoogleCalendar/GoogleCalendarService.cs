@@ -47,9 +47,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 ApplicationName = "Google Calendar API for ManicTime",
             });
 
-            var getColors = await service.Colors.Get().ExecuteAsync();
-
-            CalendarColors = getColors.Calendar;
+            CalendarColors = (await service.Colors.Get().ExecuteAsync()).Calendar;
         }
 
         public async Task<UserCredential> GetCredentialsAsync(string timelineKey, CancellationToken cancellationToken)

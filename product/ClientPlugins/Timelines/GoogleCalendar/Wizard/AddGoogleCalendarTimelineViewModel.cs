@@ -101,7 +101,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         {
             get
             {
-                if (this.State.EditedTimeline == null && this.credential == (UserCredential) null)
+                if (this.State.EditedTimeline == null && this.credential == null)
                     return false;
                 return this.Error == null;
             }
@@ -123,7 +123,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             this.Name = Translation.Current["AddGoogleCalendarTimelineComment_Header"];
             this.Title = Translation.Current["AddGoogleCalendarTimelineComment_Header"];
             this.HelpTopic = WebTopics.HelpAddGoogleTimeline;
-            this.AuthorizeCommand = new DelegateCommand(new Action(this.OnAuthorize));
+            this.AuthorizeCommand = new DelegateCommand(this.OnAuthorize);
         }
 
         public override async void OnViewLoaded(bool isReloaded)
@@ -198,19 +198,19 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         private async Task ShowCalendarList()
         {
-            GoogleCalendarListItem[] array;
+            GoogleCalendarListItem[] items;
             var editedTimeline = this.State.EditedTimeline as GoogleCalendarTimeline;
 
             if (editedTimeline == null)
-                array = await this.googleCalendarService.GetCalendarList(this.TimelineKey);
+                items = await this.googleCalendarService.GetCalendarList(this.TimelineKey);
             else
             {
                 // An existing timeline uses the key it was saved with, so its stored credential is
                 // reused without signing in again.
-                array = await this.googleCalendarService.GetCalendarList(editedTimeline.TimelineKey);
+                items = await this.googleCalendarService.GetCalendarList(editedTimeline.TimelineKey);
             }
 
-            this.CalendarList = array;
+            this.CalendarList = items;
 
             if (editedTimeline != null && editedTimeline.CalendarsToShow != null)
             {
@@ -234,34 +234,33 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         {
             // The saving logic touches bound properties and WindowHost, so it is marshalled back
             // to the UI dispatcher even though it starts on a pool thread.
-            return await Task.Factory.StartNew(new Func<bool>(this.RunOnDispatcher));
+            return await Task.Factory.StartNew(this.RunOnDispatcher);
         }
 
         private async Task<bool> GetCredential(CancellationToken cancellationToken)
         {
             this.credential = await this.googleCalendarService.GetCredentialsAsync(this.TimelineKey, cancellationToken);
-            return this.credential != (UserCredential) null;
+            return this.credential != null;
         }
 
         private bool RunOnDispatcher()
         {
-            return Application.Current.Dispatcher.Invoke<bool>(new Func<bool>(this.Run));
+            return Application.Current.Dispatcher.Invoke(this.Run);
         }
 
         private bool Run()
         {
             this.ConnectionStatusVisible = false;
-            // Despite its name, edited is true only when a new timeline is being added.
-            var edited = (this.State.EditedTimeline == null);
+            var isNew = this.State.EditedTimeline == null;
 
             // A new timeline cannot be saved until sign-in has produced a credential; an existing
             // timeline is saved without one.
-            if (edited && this.credential == null)
+            if (isNew && this.credential == null)
                 return false;
 
             GoogleCalendarTimeline calendarTimeline;
 
-            if (!edited)
+            if (!isNew)
             {
                 calendarTimeline = (GoogleCalendarTimeline) this.State.EditedTimeline;
             }
@@ -278,7 +277,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             // value.
             calendarTimeline.UpdateInterval = TimeSpan.FromMinutes(5.0);
             // A list that failed to load is null and counts as nothing ticked.
-            var checkedItems = (this.CalendarList ?? Array.Empty<GoogleCalendarListItem>()).Where<GoogleCalendarListItem>(it => it.IsChecked).ToArray();
+            var checkedItems = (this.CalendarList ?? Array.Empty<GoogleCalendarListItem>()).Where(it => it.IsChecked).ToArray();
 
             // With no calendar ticked the timeline is not saved and the page stays open, with the
             // error shown through the Error setter.
@@ -291,16 +290,16 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             calendarTimeline.CalendarsToShow = checkedItems.Select(it => it.Id).ToArray();
 
             if (this.State.EditedTimeline != null)
-                this.State.UpdateTimeline((Timeline) calendarTimeline);
+                this.State.UpdateTimeline(calendarTimeline);
             else
-                this.State.AddTimeline((Timeline) calendarTimeline);
+                this.State.AddTimeline(calendarTimeline);
             return true;
         }
 
         public override WizardModel<TimelineEditorWizardState> GetNextPage()
         {
             // This is the last page, so there is no next page.
-            return (WizardModel<TimelineEditorWizardState>) null;
+            return null;
         }
 
         public override bool IsLastPage
