@@ -50,16 +50,16 @@ public class OutlookCalendarActivityFetcher : IActivityFetcher
     // below startDate) yields nothing.
     for (int day = endDate; day >= startDate; day--)
     {
-      OutlookCalendarTimeline separateTimeline = (OutlookCalendarTimeline)timeline;
+      OutlookCalendarTimeline outlookTimeline = (OutlookCalendarTimeline)timeline;
 
       var events = OutlookCalendarImporter.GetEvents(
-          separateTimeline.OutlookCalendars,
-          separateTimeline.UseCategories,
-          () => timelineEntityFactory.Create<Group>(separateTimeline),
-          () => timelineEntityFactory.Create<Activity>(separateTimeline),
-          WindowsDayStartShiftHelper.AsStartDateTime(day, (TimeSpan)dayStartShift),
-          WindowsDayStartShiftHelper.AsStartDateTime(day + 1, (TimeSpan)dayStartShift),
-          (TimeSpan)dayStartShift
+          outlookTimeline.OutlookCalendars,
+          outlookTimeline.UseCategories,
+          () => timelineEntityFactory.Create<Group>(outlookTimeline),
+          () => timelineEntityFactory.Create<Activity>(outlookTimeline),
+          WindowsDayStartShiftHelper.AsStartDateTime(day, dayStartShift),
+          WindowsDayStartShiftHelper.AsStartDateTime(day + 1, dayStartShift),
+          dayStartShift
         )
         .OrderByDescending(a => a.EndTime);
 

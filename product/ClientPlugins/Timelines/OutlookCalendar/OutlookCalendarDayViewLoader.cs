@@ -42,9 +42,9 @@ public class OutlookCalendarDayViewLoader : IDayViewLoader
             // null result without stopping the rest.
             try
             {
-              OutlookCalendarTimeline separateTimeline = (OutlookCalendarTimeline)timeline;
+              OutlookCalendarTimeline outlookTimeline = (OutlookCalendarTimeline)timeline;
               var result = new[] { timeline }
-                .ToDictionary(a => a, a => GetActivities(separateTimeline));
+                .ToDictionary(a => a, a => GetActivities(outlookTimeline));
 
               onLoadComplete(result, null);
             }
@@ -61,15 +61,15 @@ public class OutlookCalendarDayViewLoader : IDayViewLoader
           onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), e);
         }
       });
-    DayViewLoadResult GetActivities(OutlookCalendarTimeline separateTimeline)
+    DayViewLoadResult GetActivities(OutlookCalendarTimeline outlookTimeline)
     {
       var dayStartShift = (TimeSpan)globalAppSettings.GetSnapshot().GetDayStartShift();
 
       // Loads the whole requested window at once instead of day by day, with no folders.
-      return new DayViewLoadResult(OutlookCalendarImporter.GetEvents(separateTimeline.OutlookCalendars,
-        separateTimeline.UseCategories,
-        () => timelineEntityFactory.Create<Group>(separateTimeline),
-        () => timelineEntityFactory.Create<Activity>(separateTimeline),
+      return new DayViewLoadResult(OutlookCalendarImporter.GetEvents(outlookTimeline.OutlookCalendars,
+        outlookTimeline.UseCategories,
+        () => timelineEntityFactory.Create<Group>(outlookTimeline),
+        () => timelineEntityFactory.Create<Activity>(outlookTimeline),
         fromLocalTime,
         toLocalTime,
         dayStartShift), new Folder[0], null);
