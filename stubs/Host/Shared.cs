@@ -19,21 +19,9 @@ namespace Finkit.ManicTime.Shared.Logging
     }
 }
 
-namespace Finkit.ManicTime.Shared
-{
-    public class ReadOnlyDictionary<TKey, TValue> : System.Collections.ObjectModel.ReadOnlyDictionary<TKey, TValue>
-    {
-        public new static readonly ReadOnlyDictionary<TKey, TValue> Empty = new(new Dictionary<TKey, TValue>());
-
-        public ReadOnlyDictionary(IDictionary<TKey, TValue> dictionary) : base(dictionary)
-        {
-        }
-    }
-}
-
 namespace Finkit.ManicTime.Shared.Helpers
 {
-    using Finkit.ManicTime.Shared;
+    using System.Collections.ObjectModel;
 
     public static class StringHelper
     {
