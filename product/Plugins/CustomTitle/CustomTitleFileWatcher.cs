@@ -14,7 +14,7 @@ namespace Plugins.CustomTitle
         public event EventHandler Changed = delegate { };
         private FileSystemWatcher currentFileWatcher;
         private FileSystemWatcher currentDirectoryWatcher;
-        private readonly string applicationStatePath;
+        private readonly string customTitleFilePath;
         private readonly string customTitleFile;
         private readonly string customTitleDirectory;
         private readonly string customTitleDirectoryParent;
@@ -27,7 +27,7 @@ namespace Plugins.CustomTitle
             // seen, which a watcher inside the folder cannot report.
             customTitleDirectoryParent = Path.GetDirectoryName(customTitleDirectory);
 
-            applicationStatePath = path;
+            customTitleFilePath = path;
         }
 
         public void Start()
@@ -103,7 +103,7 @@ namespace Plugins.CustomTitle
 
                 // The filter matches the file name in any subfolder, so only the exact path
                 // counts. Case is ignored to match file system paths.
-                if (string.Compare(eventArgs.FullPath, applicationStatePath, StringComparison.OrdinalIgnoreCase) != 0)
+                if (string.Compare(eventArgs.FullPath, customTitleFilePath, StringComparison.OrdinalIgnoreCase) != 0)
                 {
                     return;
                 }
@@ -127,8 +127,8 @@ namespace Plugins.CustomTitle
             }
             // The file was renamed away, or another file, such as an editor's temporary copy, was
             // renamed onto it.
-            else if (string.Compare(eventArgs.OldFullPath, applicationStatePath, StringComparison.OrdinalIgnoreCase) == 0
-                || string.Compare(eventArgs.FullPath, applicationStatePath, StringComparison.OrdinalIgnoreCase) == 0)
+            else if (string.Compare(eventArgs.OldFullPath, customTitleFilePath, StringComparison.OrdinalIgnoreCase) == 0
+                || string.Compare(eventArgs.FullPath, customTitleFilePath, StringComparison.OrdinalIgnoreCase) == 0)
             {
                 OnFileWatced();
             }

@@ -109,12 +109,12 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
                          r => string.Equals(application.ProcessName, r.ProcessName, StringComparison.InvariantCulture)))
             {
                 // apply optional title match rule
-                string document1;
+                string groupName;
                 if (rule.TitleReplacement != null)
                 {
                     if (!TryApplyStringMatchRule(application.WindowTitle, rule.TitlePattern,
                             rule.TitleReplacement,
-                            out document1)) continue;
+                            out groupName)) continue;
                 }
                 else
                 {
@@ -125,25 +125,25 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
                     var match = Regex.Match(application.WindowTitle, rule.TitlePattern);
                     if (match.Success && match.Groups.Count >= 2)
                     {
-                        string candidateDocument1 = null;
+                        string candidateGroupName = null;
                         for (var i = 1; i < match.Groups.Count; i++)
                         {
-                            candidateDocument1 = match.Groups[i].ToString().Trim();
-                            if (!string.IsNullOrEmpty(candidateDocument1))
+                            candidateGroupName = match.Groups[i].ToString().Trim();
+                            if (!string.IsNullOrEmpty(candidateGroupName))
                             {
                                 break;
                             }
                         }
 
-                        document1 = candidateDocument1;
+                        groupName = candidateGroupName;
                     }
                     else
                     {
-                        document1 = null;
+                        groupName = null;
                     }
                 }
 
-                string document2;
+                string documentName;
                 if (rule.DocumentPattern != null)
                 {
                     if (rule.DocumentReplacement != null)
@@ -153,51 +153,51 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
                         // is then rejected by the empty check below.
                         if (!TryApplyStringMatchRule(application.WindowTitle, rule.DocumentPattern,
                                 rule.DocumentReplacement,
-                                out var candidateDocument2)) continue;
-                        document2 = candidateDocument2;
+                                out var candidateDocumentName)) continue;
+                        documentName = candidateDocumentName;
                     }
                     else
                     {
-                        var match2 = Regex.Match(application.WindowTitle, rule.DocumentPattern);
-                        if (match2.Success && match2.Groups.Count >= 2)
+                        var documentMatch = Regex.Match(application.WindowTitle, rule.DocumentPattern);
+                        if (documentMatch.Success && documentMatch.Groups.Count >= 2)
                         {
-                            string candidateDocument2 = null;
-                            for (var i = 1; i < match2.Groups.Count; i++)
+                            string candidateDocumentName = null;
+                            for (var i = 1; i < documentMatch.Groups.Count; i++)
                             {
-                                candidateDocument2 = match2.Groups[i].ToString().Trim();
-                                if (!string.IsNullOrEmpty(candidateDocument2))
+                                candidateDocumentName = documentMatch.Groups[i].ToString().Trim();
+                                if (!string.IsNullOrEmpty(candidateDocumentName))
                                 {
                                     break;
                                 }
                             }
 
-                            document2 = candidateDocument2;
+                            documentName = candidateDocumentName;
                         }
                         else
                         {
-                            // When the document pattern fails to match, document2 is empty but the
-                            // rule can still succeed on document1. In that case the document name
+                            // When the document pattern fails to match, documentName is empty but the
+                            // rule can still succeed on groupName. In that case the document name
                             // is empty unless a jump-list path replaces it.
-                            document2 = "";
+                            documentName = "";
                         }
                     }
                 }
                 else
                 {
-                    document2 = document1;
+                    documentName = groupName;
                 }
 
-                if (!string.IsNullOrEmpty(document1))
+                if (!string.IsNullOrEmpty(groupName))
                 {
                     DocumentInfo di;
                     if (_jumpListRecentFileRetriever.IsEnabled)
                     {
                         var (fullPath, exact) =
-                            _jumpListRecentFileRetriever.GetRecentFilePathDocument(document1, application.ProcessId!.Value);
+                            _jumpListRecentFileRetriever.GetRecentFilePathDocument(groupName, application.ProcessId!.Value);
                         di = new DocumentInfo
                         {
-                            DocumentGroupName = document1,
-                            DocumentName = fullPath ?? document2,
+                            DocumentGroupName = groupName,
+                            DocumentName = fullPath ?? documentName,
                             DocumentType = "Custom Title"
                         };
                         // A non-exact jump-list result is returned without being cached, so the
@@ -215,8 +215,8 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
                     {
                         di = new DocumentInfo
                         {
-                            DocumentGroupName = document1,
-                            DocumentName = document2,
+                            DocumentGroupName = groupName,
+                            DocumentName = documentName,
                             DocumentType = "Custom Title"
                         };
                         _recentFileCache.Cache(application, di);
@@ -341,12 +341,10 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
 
     internal static string GetPart(string[] array, int index)
     {
-        var length = array.Length;
-        if (length <= index)
+        if (array.Length <= index)
             return null;
 
-        var element = array[index];
-        var str = element?.Trim();
+        var str = array[index]?.Trim();
         // Missing, blank or whitespace-only fields become null, and null is what turns the
         // optional patterns and replacements off.
         return !string.IsNullOrEmpty(str) ? str : null;

@@ -59,30 +59,30 @@ namespace Plugins.CustomTitle
         /// <summary>
         /// Refreshes the cached auto destinations and finds the most recent entry matching the search text.
         /// </summary>
-        /// <param name="appId">Text the entry path is matched against.</param>
+        /// <param name="document">Text the entry path is matched against.</param>
         /// <returns>The app ID, path and open time of the recent file, or nulls if none is found.</returns>
-        private (string appId, string path, DateTimeOffset? openTime) FindRecentFile(string appId)
+        private (string appId, string path, DateTimeOffset? openTime) FindRecentFile(string document)
         {
             // Refreshes the whole cache from disk before searching, so results reflect files
             // written since the last call.
             ClearCache();
 
-            return FindRecentFile(appId, destCache.Values.ToArray());
+            return FindRecentFile(document, destCache.Values.ToArray());
         }
 
         private (string appId, string path, DateTimeOffset? openTime) FindRecentFile(
-            AutomaticDestinationWithTimestamp beforeThis, string appId)
+            AutomaticDestinationWithTimestamp beforeThis, string document)
         {
             // Only the source file of the given jump list is checked and reloaded here; the full
             // folder scan happens only if it yields no match.
             ClearCache(beforeThis);
 
             // The cache holds the reloaded jump list when its file was rewritten.
-            var recent = FindRecentFile(appId, destCache.GetValueOrDefault(beforeThis.AutomaticDestination.AppId.AppId) ?? beforeThis);
+            var recent = FindRecentFile(document, destCache.GetValueOrDefault(beforeThis.AutomaticDestination.AppId.AppId) ?? beforeThis);
             // Falls back to refreshing and searching every cached jump list when the single one
             // has no matching entry.
             if (recent.path == null)
-                return FindRecentFile(appId);
+                return FindRecentFile(document);
 
             return recent;
         }
@@ -98,7 +98,7 @@ namespace Plugins.CustomTitle
             lock (lockObject)
             {
                 var eventHash = HashCode.Combine(document, processId);
-                var recent = Tmp(eventHash) is { } known ? FindRecentFile(known, document) : FindRecentFile(document);
+                var recent = GetRememberedDestination(eventHash) is { } known ? FindRecentFile(known, document) : FindRecentFile(document);
 
                 if (recent.appId != null)
                     eventCache.Set(eventHash, recent.appId);
@@ -107,7 +107,7 @@ namespace Plugins.CustomTitle
             }
         }
 
-        private AutomaticDestinationWithTimestamp Tmp(int eventHash)
+        private AutomaticDestinationWithTimestamp GetRememberedDestination(int eventHash)
         {
             // Returns the cached jump list for the app ID remembered under this event hash, or
             // null when either lookup misses.
@@ -119,16 +119,16 @@ namespace Plugins.CustomTitle
             return null;
         }
 
-        private (string appId, string path, DateTimeOffset? openTime) FindRecentFile(string appId,
+        private (string appId, string path, DateTimeOffset? openTime) FindRecentFile(string document,
             params AutomaticDestinationWithTimestamp[] dests)
         {
             // Flattens every entry of each given jump list with its owning app ID, keeps those
             // whose path contains the search text ignoring case, and picks the newest by
-            // last-modified time that also passes IsIgnoredPath on the file name.
+            // last-modified time that also passes IsMatchingPath on the file name.
             var recent = dests
                 .SelectMany(d => d.AutomaticDestination.DestListEntries
                     .Select(dl => new { DestList = dl, d.AutomaticDestination.AppId.AppId }))
-                .Where(d => d.DestList.Path.Contains(appId, StringComparison.OrdinalIgnoreCase))
+                .Where(d => d.DestList.Path.Contains(document, StringComparison.OrdinalIgnoreCase))
                 .Select(d =>
                 {
                     // Path.GetFileName throws on paths with invalid characters; such entries are
@@ -151,7 +151,7 @@ namespace Plugins.CustomTitle
                 .Where(d => d is not null)
                 .OrderByDescending(d => d.OpenedTime)
                 .ToArray()
-                .FirstOrDefault(d => IsIgnoredPath(d.Title, appId));
+                .FirstOrDefault(d => IsMatchingPath(d.Title, document));
 
             return (recent?.DestListAppId, recent?.Path, recent?.OpenedTime);
         }
@@ -183,11 +183,11 @@ namespace Plugins.CustomTitle
 
             // Entries whose stored write time is older than today minus the recent window are
             // pruned, so the cache only holds jump lists that could still pass IsRecent.
-            var oldCacheKeys = destCache.Values.Where(IfBefore).Select(ad => ad.AutomaticDestination.AppId.AppId).ToArray();
+            var oldCacheKeys = destCache.Values.Where(IsOutdated).Select(ad => ad.AutomaticDestination.AppId.AppId).ToArray();
 
-            foreach (var fileListWithTimestamp in oldCacheKeys)
+            foreach (var oldCacheKey in oldCacheKeys)
             {
-                destCache.Remove(fileListWithTimestamp);
+                destCache.Remove(oldCacheKey);
             }
         }
 
@@ -218,7 +218,7 @@ namespace Plugins.CustomTitle
                 .ToArray();
         }
 
-        internal static bool IsIgnoredPath(string? s, string baseValue)
+        internal static bool IsMatchingPath(string? s, string baseValue)
         {
             if (string.IsNullOrEmpty(s)) return false;
             if (!s.StartsWith(baseValue, StringComparison.OrdinalIgnoreCase)) return false;
@@ -259,7 +259,7 @@ namespace Plugins.CustomTitle
             }
         }
 
-        private bool IfBefore(AutomaticDestinationWithTimestamp destinationWithTimestamp)
+        private bool IsOutdated(AutomaticDestinationWithTimestamp destinationWithTimestamp)
         {
             // Measured from midnight today, so an entry written early today with a one-day window
             // stays until the day after tomorrow.
