@@ -18,7 +18,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     /// Registers the timeline type, its factories, source type, day view loader and activity
     /// fetcher with the host.
     /// </summary>
-    [PluginAttribute]
+    [Plugin]
     public class ExchangeCalendarLoaderPlugin
     {
         private readonly ITranslator _translator;

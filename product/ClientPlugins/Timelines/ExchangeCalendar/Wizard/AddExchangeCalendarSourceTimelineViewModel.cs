@@ -136,9 +136,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             if (this.State.EditedTimeline != null)
             {
                 this.Title = string.IsNullOrEmpty(this.State.EditedTimeline.DisplayName) ? Translation.Current["Timelines/ExchangeCalendar/AddExchangeCalendarSourceTimelineNewName"] : this.State.EditedTimeline.DisplayName;
-                TimeSpan updateInterval = this.State.EditedTimeline.UpdateInterval;
-                double totalSeconds = updateInterval.TotalSeconds;
-                this.UpdateInterval = totalSeconds.ToString();
+                this.UpdateInterval = this.State.EditedTimeline.UpdateInterval.TotalSeconds.ToString();
                 // The cast assumes this wizard is only opened for ExchangeCalendarTimeline
                 // instances; any other type throws here.
                 ExchangeCalendarTimeline editedTimeline = (ExchangeCalendarTimeline) this.State.EditedTimeline;
