@@ -32,7 +32,7 @@ internal class ConstantPool
 		}
 		finally
 		{
-			if (stream != null) ((IDisposable) stream).Dispose();
+			if (stream != null) stream.Dispose();
 		}
 	}
 	public static string DecodeText()
